@@ -8,8 +8,7 @@ using Resto.Front.Api.Data.Security;
 using Resto.Front.Api.Exceptions;
 using Resto.Front.Api.UI;
 using Resto.Front.Api.Data.Common;
-using Resto.Front.Api.Extensions;
-using static Resto.Front.Api.M2Plugin.PluginContext;
+using static Resto.Front.Api.PluginContext;
 
 namespace Resto.Front.Api.M2Plugin
 {

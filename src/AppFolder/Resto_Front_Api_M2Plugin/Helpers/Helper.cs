@@ -1,5 +1,4 @@
 using Resto.Front.Api.Data.Brd;
-using Resto.Front.Api.Extensions;
 using System;
 using System.Collections.Generic;
 
