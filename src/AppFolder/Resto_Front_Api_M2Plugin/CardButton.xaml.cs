@@ -10,7 +10,6 @@ namespace Resto.Front.Api.M2Plugin
         public CardButton()
         {
             InitializeComponent();
-            SetState("", "", false);
         }
 
         public void SetState(string name, string phone, bool active)
