@@ -38,5 +38,20 @@ namespace Resto.Front.Api.M2Plugin.Properties
         [ApplicationScopedSetting]
         [DefaultSettingValue("False")]
         public bool enable_guest_display => (bool)this[nameof(enable_guest_display)];
+
+        // The PIN of the manager who authorises M2 discounts
+        [ApplicationScopedSetting]
+        [DefaultSettingValue("<MANAGER_PIN>")]
+        public string manager_pin => (string)this[nameof(manager_pin)];
+
+        // The PIN that authorises changing or deleting an M2 payment
+        [ApplicationScopedSetting]
+        [DefaultSettingValue("<PIN>")]
+        public string payment_pin => (string)this[nameof(payment_pin)];
+
+        // The PIN that authorises finding, creating and attaching iiko guests
+        [ApplicationScopedSetting]
+        [DefaultSettingValue("<operator-pin>")]
+        public string operator_pin => (string)this[nameof(operator_pin)];
     }
 }

@@ -332,7 +332,7 @@ namespace Resto.Front.Api.M2Plugin
                         PluginContext.Log.Info("Add discount: " + discount);
                         if (!ctx.Item1.Discounts.Any(a => a.DiscountType.Id == DiscountType.Id))
                         {
-                            ctx.Item3.AddFlexibleSumDiscount(discount, DiscountType, ctx.Item1, PluginContext.Operations.AuthenticateByPin("<MANAGER_PIN>"));
+                            ctx.Item3.AddFlexibleSumDiscount(discount, DiscountType, ctx.Item1, PluginContext.Operations.AuthenticateByPin(Properties.Settings.Default.manager_pin));
                         }
 
 
@@ -354,7 +354,7 @@ namespace Resto.Front.Api.M2Plugin
                         PluginContext.Log.Info("Add discount: " + discount);
                         if (!ctx.Item1.Discounts.Any(a => a.DiscountType.Id == DiscountType.Id))
                         {
-                            ctx.Item3.AddFlexibleSumDiscount(discount, DiscountType, ctx.Item1, PluginContext.Operations.AuthenticateByPin("<MANAGER_PIN>"));
+                            ctx.Item3.AddFlexibleSumDiscount(discount, DiscountType, ctx.Item1, PluginContext.Operations.AuthenticateByPin(Properties.Settings.Default.manager_pin));
                         }
                         PluginContext.Log.Info("AddFlexibleSumDiscount");
                         for (int i = 0; i < rows.Count; i++)
@@ -364,7 +364,7 @@ namespace Resto.Front.Api.M2Plugin
                         data.purchase = response;
                         var list = response.data.Select(a => (a.PositionUID, a.Discount ?? 0)).Where(a => a.Item2 != 0).ToList();
                         PluginContext.Log.Info("SetDiscounts: " + JsonConvert.SerializeObject(list));
-                        ctx.Item3.ChangeSelectiveDiscount(list, PluginContext.Operations.GetOrderById(ctx.Item1.Id), DiscountType, PluginContext.Operations.AuthenticateByPin("<MANAGER_PIN>"));
+                        ctx.Item3.ChangeSelectiveDiscount(list, PluginContext.Operations.GetOrderById(ctx.Item1.Id), DiscountType, PluginContext.Operations.AuthenticateByPin(Properties.Settings.Default.manager_pin));
 
                     }
                 }

@@ -39,6 +39,26 @@ namespace Resto.Front.Api.M2Plugin.Tests
         }
 
         [Fact]
+        public void TheGuestIsAttachedWithTheConfiguredOperatorPin()
+        {
+            var host = HostSetup.Start();
+            var order = new HostOrder();
+            host.Orders.Add(order);
+            Properties.Settings.Default[nameof(Properties.Settings.operator_pin)] = "1234";
+            try
+            {
+                Helper.AddOrReplaceClient(order.Id, "+79990000003", "Олег", host);
+            }
+            finally
+            {
+                Properties.Settings.Default.Reload();
+            }
+
+            Assert.NotEmpty(host.Pins);
+            Assert.All(host.Pins, pin => Assert.Equal("1234", pin));
+        }
+
+        [Fact]
         public void AnEmptyPhoneAttachesNothing()
         {
             var host = HostSetup.Start();

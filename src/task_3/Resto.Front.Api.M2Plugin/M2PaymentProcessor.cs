@@ -14,7 +14,7 @@ namespace Resto.Front.Api.M2Plugin
 {
     public class M2PaymentProcessor : IPaymentProcessor
     {
-        private const string AuthPin = "<PIN>";
+        private static string AuthPin => Properties.Settings.Default.payment_pin;
 
         public string PaymentSystemKey { get { return "M2"; } }
 

@@ -37,7 +37,13 @@ namespace Resto.Front.Api.Host
             new Dictionary<string, Action<(IOrder, IOperationService, IViewManager)>>();
         public List<(ITerminal terminal, string operation, object request)> ExternalCalls { get; } = new List<(ITerminal, string, object)>();
 
-        public ICredentials AuthenticateByPin(string pin) => new HostCredentials { Pin = pin };
+        public List<string> Pins { get; } = new List<string>();
+
+        public ICredentials AuthenticateByPin(string pin)
+        {
+            Pins.Add(pin);
+            return new HostCredentials { Pin = pin };
+        }
 
         public IOrder GetOrderById(Guid orderId) => Orders.Single(o => o.Id == orderId);
 

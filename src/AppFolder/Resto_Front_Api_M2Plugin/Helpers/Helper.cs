@@ -6,7 +6,7 @@ namespace Resto.Front.Api.M2Plugin
 {
     public static class Helper
     {
-        private const string OperatorPin = "<operator-pin>";
+        private static string OperatorPin => Properties.Settings.Default.operator_pin;
 
         public static Guid AddOrReplaceClient(Guid orderId, string phone, string name, IOperationService operations)
         {
