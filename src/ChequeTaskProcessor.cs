@@ -61,7 +61,7 @@ namespace Resto.Front.Api.M2Plugin
 					{
 						if (!(order?.Payments.Any(x => x.Type.Id == M2Plugin.PaymentType.Id) ?? false))
 						{
-							PaymentApi.CancelReserve(((BillTask)chequeTask).OrderId, sdata.client.data.OID, out string reserveId);
+							PaymentApi.CancelReserve(((BillTask)chequeTask).OrderId, sdata.client.data.OID, out string cancelError);
 							sdata.bonus = 0;
 							M2Plugin.Storage.SaveAndSync(((BillTask)chequeTask).OrderId, false);
 						}

@@ -10,7 +10,7 @@ namespace Resto.Front.Api.M2Plugin
 
         public static Guid AddOrReplaceClient(Guid orderId, string phone, string name, IOperationService operations)
         {
-            Guid cleint_id = Guid.Empty;
+            Guid client_id = Guid.Empty;
             if (operations != null && !string.IsNullOrEmpty(phone))
                 try
                 {
@@ -24,7 +24,7 @@ namespace Resto.Front.Api.M2Plugin
                             PluginContext.Operations.AuthenticateByPin(OperatorPin));
                     }
 
-                    cleint_id = client_by_phone.Id;
+                    client_id = client_by_phone.Id;
 
                     operations.AddClientToOrder(PluginContext.Operations.GetOrderById(orderId), client_by_phone,
                         PluginContext.Operations.AuthenticateByPin(OperatorPin));
@@ -34,7 +34,7 @@ namespace Resto.Front.Api.M2Plugin
                     PluginContext.Log.Error(ex.ToString());
                 }
 
-            return cleint_id;
+            return client_id;
         }
     }
 }

@@ -28,7 +28,7 @@ namespace Resto.Front.Api.M2Plugin
         public static List<Guid> IgnorePaymentItems = new List<Guid> { };
 
         Stack<IDisposable> subscriptions;
-        private static M2PaymentProcessor paymentProcessor1;
+        private static M2PaymentProcessor paymentProcessor;
         private Timer timer;
         private static CardButton card = null;
 
@@ -72,9 +72,9 @@ namespace Resto.Front.Api.M2Plugin
 
             subscriptions.Push(PluginContext.Notifications.CafeSessionOpening.Subscribe(ctx =>
             {
-                foreach (var str in Storage.GetAllData().Where(x => x.processed == true && !x.banquet || x.refunded).ToList())
+                foreach (var data in Storage.GetAllData().Where(x => x.processed == true && !x.banquet || x.refunded).ToList())
                 {
-                    Storage.RemoveData(str.orderId, true);
+                    Storage.RemoveData(data.orderId, true);
                 }
 
                 Storage.Save();
@@ -88,8 +88,8 @@ namespace Resto.Front.Api.M2Plugin
                 });
                 RefreshButton();
             }
-            paymentProcessor1 = new M2PaymentProcessor();
-            subscriptions.Push(PluginContext.Operations.RegisterPaymentSystem(paymentProcessor1, false, FiscalPaymentTypeGroup.None));
+            paymentProcessor = new M2PaymentProcessor();
+            subscriptions.Push(PluginContext.Operations.RegisterPaymentSystem(paymentProcessor, false, FiscalPaymentTypeGroup.None));
 
             subscriptions.Push(PluginContext.Operations.AddButtonToOrderEditScreen("Check-in", Checkin));
 
@@ -454,8 +454,8 @@ namespace Resto.Front.Api.M2Plugin
             PluginContext.Log.InfoFormat("Code is " + code);
             ClientResponse response;
 
-            response = PaymentApi.GetClient(code, out string header);
-            if (!string.IsNullOrEmpty(header))
+            response = PaymentApi.GetClient(code, out string error);
+            if (!string.IsNullOrEmpty(error))
             {
                 PluginContext.Log.Info("May be network error");
                 PluginContext.Log.Info("Checking offline base " + code);
@@ -487,7 +487,7 @@ namespace Resto.Front.Api.M2Plugin
             else
                 if (!string.IsNullOrEmpty(response?.error?.message))
             {
-                vm.ShowErrorPopup(header ?? response.error.message);
+                vm.ShowErrorPopup(error ?? response.error.message);
                 return null;
             }
             if (response.data == null)
