@@ -115,7 +115,6 @@ namespace Resto.Front.Api.M2Plugin
                 ITerminal terminal = PluginContext.Operations.GetTerminalById(a.Item4);
                 PluginContext.Log.Info($"Got data from {terminal.Name}: {a.Item1}");
                 Guid value = Guid.Parse(a.Item1);
-                M2Data data = Storage.GetData(value);
                 Storage.RemoveData(value, false);
                 return "";
             }));

@@ -8,7 +8,7 @@ namespace Resto.Front.Api.M2Plugin
         protected override WebRequest GetWebRequest(Uri uri)
         {
             WebRequest webRequest = base.GetWebRequest(uri);
-            webRequest.Timeout = (int)Api.M2Plugin.Properties.Settings.Default.request_timeout.TotalMilliseconds;
+            webRequest.Timeout = (int)Properties.Settings.Default.request_timeout.TotalMilliseconds;
             return webRequest;
         }
     }

@@ -155,10 +155,9 @@ namespace Resto.Front.Api.M2Plugin
         {
 
 
-            string salePlaceOID = Properties.Settings.Default.sale_place;
             string response = POST(new
             {
-                evotor_sum_id = salePlaceOID,
+                evotor_sum_id = Properties.Settings.Default.sale_place,
                 cliam_points = points ?? Math.Min(order.ResultSum - order.ProcessedPaymentsSum - 1, client?.data?.PointAvailable ?? 0),
                 client_id = client?.data?.OID,
                 purchase = GetRows(order, 1)
